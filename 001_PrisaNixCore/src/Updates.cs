@@ -157,8 +157,8 @@ public sealed class UpdateClient : IDisposable
                 // is never reported.
                 long totalBytes = total ?? info.Size;
 
-                await using (Stream src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
-                await using (var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (Stream src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+                using (var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     var buf = new byte[81920];
                     long done = 0;
@@ -183,7 +183,7 @@ public sealed class UpdateClient : IDisposable
             }
 
             string sha;
-            await using (var check = File.OpenRead(tmp))
+            using (var check = File.OpenRead(tmp))
                 sha = UpdateCheck.Sha256Hex(check);
             // The manifest hash may be upper or lower case.
             if (!string.Equals(sha, info.Sha256, StringComparison.OrdinalIgnoreCase))

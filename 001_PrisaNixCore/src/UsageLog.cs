@@ -48,7 +48,7 @@ public sealed class UsageLog
         bool changed = false;
         // Pruning only runs when the id parses as a date. Other keys are compared ordinally
         // against the cutoff, so a non-date key can also be removed.
-        if (DateOnly.TryParseExact(weekId, "yyyy-MM-dd", out DateOnly monday))
+        if (DateTime.TryParseExact(weekId, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime monday))
         {
             // lexical order equals chronological order for ISO dates
             string cutoff = monday.AddDays(-14).ToString("yyyy-MM-dd");
