@@ -49,6 +49,17 @@ static class Native
 
     const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
 
+    delegate bool EnumWindowsProc(IntPtr hwnd, IntPtr lParam);
+
+    [DllImport("user32.dll")]
+    static extern bool EnumWindows(EnumWindowsProc callback, IntPtr lParam);
+
+    [DllImport("user32.dll")]
+    static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
+
+    [DllImport("user32.dll")]
+    static extern bool IsWindowVisible(IntPtr hwnd);
+
     [StructLayout(LayoutKind.Sequential)]
     struct LASTINPUTINFO
     {
@@ -102,7 +113,7 @@ static class Native
         // Releasing the mouse and sending a caption hit makes Windows run its own window-move
         // loop, so a borderless window drags like a title bar.
         ReleaseCapture();
-        SendMessage(hwnd, WM_NCLBUTTONDOWN, HTCAPTION, IntPtr.Zero);
+        SendMessage(hwnd, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero);
     }
 
     public static string? ProcessPath(int pid)
@@ -125,5 +136,22 @@ static class Native
             // The handle is closed whether or not the query succeeded.
             CloseHandle(h);
         }
+    }
+
+    /// <summary>
+    /// The first visible top-level window owned by one of <paramref name="pids"/>, or zero.
+    /// Process.MainWindowHandle cannot be used: it is always zero under Mono.
+    /// </summary>
+    public static IntPtr FindMainWindow(IReadOnlyCollection<int> pids)
+    {
+        IntPtr found = IntPtr.Zero;
+        EnumWindows((hwnd, _) =>
+        {
+            GetWindowThreadProcessId(hwnd, out uint pid);
+            if (!pids.Contains((int)pid) || !IsWindowVisible(hwnd)) return true;
+            found = hwnd;
+            return false; // stop at the first match
+        }, IntPtr.Zero);
+        return found;
     }
 }
