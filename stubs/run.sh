@@ -41,3 +41,5 @@ for _ in $(seq 50); do
 done
 
 mono "$root/002_PrisaNix/bin/Debug/net48/PrisaNix.exe" "$@"
+# An install or an update ends this copy and starts another; the league stays up while any runs.
+while pgrep -f "PrisaNix.exe" > /dev/null; do sleep 2; done
