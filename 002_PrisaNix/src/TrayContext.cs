@@ -72,7 +72,6 @@ sealed class TrayContext : ApplicationContext
     void OnTrackerChanged()
     {
         _pauseItem.Text = _tracker.Paused ? "Resume" : "Pause";
-        _pauseItem.Enabled = _tracker.Paused || !_tracker.Locked;
         string left = _tracker.Week == null ? "not synced yet" : TimeText.Duration(_tracker.Remaining) + " left";
         _tray.Text = "PrisaNix · " + (_tracker.Locked ? "locked"
             : _tracker.Paused ? "paused · " + left
