@@ -18,7 +18,7 @@ gcc -o "$stubs/game/PokeOne/PokeOne.exe" "$stubs/game/game.c" -lX11
 "$stubs/win32/install.sh"
 
 if [ ! -f "$work/ca.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PrisaNix stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PrisaNix stand-in CA $(date +%s)" \
     -keyout "$work/ca.key" -out "$work/ca.crt" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=league.example" \
     -keyout "$work/server.key" -out "$work/server.csr" 2>/dev/null
