@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
 using PrisaNix.Core;
 
 namespace PrisaNix.Tests;
@@ -116,7 +115,7 @@ public class UsageTests
     public async Task Downloads_are_kept_only_when_size_and_checksum_match()
     {
         byte[] package = [1, 2, 3, 4, 5];
-        string sha = Hex(package);
+        string sha = UpdateCheck.Sha256Hex(new MemoryStream(package));
         var handler = new Handler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(package) });
         using var client = new UpdateClient("test", UpdateCheck.ManifestUrl, handler);
         string dest = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".exe");
@@ -132,12 +131,6 @@ public class UsageTests
         int requests = handler.Seen.Count;
         Assert.NotNull(await client.DownloadAsync(new UpdateInfo { Url = "https://elsewhere.example/Setup.exe", Sha256 = sha }, dest + "4"));
         Assert.Equal(requests, handler.Seen.Count);   // an off-host link is never fetched
-    }
-
-    static string Hex(byte[] data)
-    {
-        using var sha = SHA256.Create();
-        return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
     }
 
     /// <summary>Progress&lt;T&gt; posts to a context; this records at once.</summary>
