@@ -1,7 +1,8 @@
 /* Stand-in for the user32.dll, kernel32.dll and dwmapi.dll functions PrisaNix's Native class
  * imports, for Linux under Mono (mapped in ~/.mono/config by stubs/run.sh and .ci/run).
  * Process paths come from /proc, ticks from the monotonic clock, idle time from the X
- * screensaver extension, and windows are X11 top-level windows owned through _NET_WM_PID.
+ * screensaver extension, and windows are X11 top-level windows owned through _NET_WM_PID: the
+ * window manager's clients (_NET_CLIENT_LIST_STACKING) where one runs, else the root's children.
  * Window styling and dragging have no X11 counterpart here and answer harmlessly.
  * Built and mapped by install.sh beside it. */
 #include <X11/Xlib.h>
@@ -107,18 +108,30 @@ BOOL QueryFullProcessImageName(void *h, DWORD flags, uint16_t *buffer, DWORD *si
     return 1;
 }
 
-/* Top-level windows, topmost first like Windows; the list is taken before any callback runs,
- * so a callback may call back in here. */
+/* Top-level windows, topmost first like Windows: the window manager's client list where it keeps
+ * one (_NET_CLIENT_LIST_STACKING, bottom to top), else the root's children (bottom to top too).
+ * The list is taken before any callback runs, so a callback may call back in here. */
 BOOL EnumWindows(EnumWindowsProc callback, intptr_t lparam)
 {
     Window root, parent, *children = NULL;
-    unsigned count = 0;
+    unsigned long count = 0, after;
+    unsigned tree_count = 0;
+    Atom type;
+    int format;
     pthread_mutex_lock(&x_lock);
     Display *d = display();
-    BOOL ok = d && XQueryTree(d, DefaultRootWindow(d), &root, &parent, &children, &count);
+    BOOL ok = d != NULL;
+    if (ok && (XGetWindowProperty(d, DefaultRootWindow(d), XInternAtom(d, "_NET_CLIENT_LIST_STACKING", False), 0,
+                                  65536, False, XA_WINDOW, &type, &format, &count, &after,
+                                  (unsigned char **)&children) != Success || type != XA_WINDOW || format != 32)) {
+        if (children) XFree(children);
+        children = NULL;
+        ok = XQueryTree(d, DefaultRootWindow(d), &root, &parent, &children, &tree_count);
+        count = tree_count;
+    }
     pthread_mutex_unlock(&x_lock);
     if (!ok) return 0;
-    for (unsigned i = count; i-- > 0;)
+    for (unsigned long i = count; i-- > 0;)
         if (!callback((void *)(uintptr_t)children[i], lparam)) break;
     if (children) XFree(children);
     return 1;
