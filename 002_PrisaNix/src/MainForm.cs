@@ -109,7 +109,7 @@ sealed class MainForm : Form
         // A Found event can arrive after the form is disposed, and a version the user dismissed
         // must not reopen the banner.
         if (IsDisposed || info.Version == _dismissedVersion) return;
-        _bannerText.Text = $"PrisaNix {info.Version} is available (you have 1.2.0).";
+        _bannerText.Text = $"PrisaNix {info.Version} is available (you have {UpdateService.CurrentVersion}).";
         _bannerUpdate.Enabled = true;
         _banner.Visible = true;
     }

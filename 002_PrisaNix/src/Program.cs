@@ -32,7 +32,7 @@ namespace PrisaNix
                     "• Adds Start Menu and Desktop shortcuts\n" +
                     "• Starts with Windows in the tray so PokéOne time is tracked\n\n" +
                     "Yes = install    No = just run it this time    Cancel = exit",
-                    "PrisaNix 1.2.0", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                    "PrisaNix " + UpdateService.CurrentVersion, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 if (r == DialogResult.Cancel) return 0;
                 if (r == DialogResult.Yes)
                 {

@@ -15,7 +15,7 @@ internal sealed class Tracker : IDisposable
     const long IdleThresholdSeconds = 300;
 
     readonly FileLog _log;
-    readonly ApiClient _api = new("https://league.example/api/poke.php", null, "PrisaNix-Windows/1.2.0");
+    readonly ApiClient _api = new("https://league.example/api/poke.php", null, "PrisaNix-Windows/" + UpdateService.CurrentVersion);
     readonly System.Windows.Forms.Timer _timer = new() { Interval = TickMs };
     readonly int _selfPid = Environment.ProcessId;
 
@@ -91,7 +91,7 @@ internal sealed class Tracker : IDisposable
 
     public void Start()
     {
-        _log.Write($"tracker start v{"1.2.0"} device={Settings.DeviceId} game={Settings.GameFolder ?? "(none)"}");
+        _log.Write($"tracker start v{UpdateService.CurrentVersion} device={Settings.DeviceId} game={Settings.GameFolder ?? "(none)"}");
         _timer.Start();
         OnTick(this, EventArgs.Empty);
         _ = RefreshAsync();
@@ -538,7 +538,7 @@ internal sealed class Tracker : IDisposable
     public object Status() => new
     {
         platform = "windows",
-        version = "1.2.0",
+        version = UpdateService.CurrentVersion,
         who = Settings.HasUser ? Settings.Who : null,
         game = GameInfo(),
         constants = new { },

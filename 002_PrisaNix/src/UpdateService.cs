@@ -10,7 +10,7 @@ namespace PrisaNix;
 /// </summary>
 sealed class UpdateService : IDisposable
 {
-    const string CurrentVersion = "1.2.0";
+    internal static readonly string CurrentVersion = typeof(UpdateService).Assembly.GetName().Version.ToString(3);
     const int CheckEveryMs = 6 * 60 * 60 * 1000;
 
     readonly FileLog _log;
