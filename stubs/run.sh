@@ -40,6 +40,6 @@ for _ in $(seq 50); do
   sleep 0.2
 done
 
-mono "$root/002_PrisaNix/bin/Debug/net48/PrisaNix.exe" "$@"
+mono "$root/src/PrisaNix/bin/Debug/net48/PrisaNix.exe" "$@"
 # An install or an update ends this copy and starts another; the league stays up while any runs.
 while pgrep -f "PrisaNix.exe" > /dev/null; do sleep 2; done
