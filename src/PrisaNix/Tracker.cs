@@ -139,12 +139,12 @@ internal sealed class Tracker : IDisposable
                 // Trim recorded seconds inside the idle cutoff.
                 if (_usage.TrimIdle(_lastInputAt!.Value)) _usageDirty = true;
             }
-            else if (_usage.Mark(now, 15))
+            else if (_usage.Mark(now, UsageLog.DefaultMaxGapSeconds))
                 _usageDirty = true;
         }
 
-        // 1296000 s is 15 days. Entries older than that are dropped from the usage log.
-        if (_usage.Prune(now, 1296000)) _usageDirty = true;
+        // Entries older than 15 days are dropped from the usage log.
+        if (_usage.Prune(now, UsageLog.KeepSeconds)) _usageDirty = true;
         // If saving fails, _usageDirty stays set and the save is retried on the next tick.
         if (_usageDirty) SaveUsage();
 
