@@ -305,8 +305,8 @@ internal sealed class Tracker : IDisposable
         if (_state?.Week == null) return;
         // The week never moves backwards. The local week is kept unless the cached state starts
         // later.
-        var base_ = _week != null && _week.Start >= _state.Week.Start ? _week : _state.Week;
-        var wk = WeekFor(base_, now);
+        var baseWeek = _week != null && _week.Start >= _state.Week.Start ? _week : _state.Week;
+        var wk = WeekFor(baseWeek, now);
         // A rollover counts only when the new week starts at or after the old one's end. A changed
         // id alone is not enough.
         if (_week != null && wk.Id != _week.Id && wk.Start >= _week.End)
