@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Drawing;
-using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;

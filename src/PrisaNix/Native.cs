@@ -78,7 +78,7 @@ static class Native
             if (!GetLastInputInfo(ref info)) return 0;
             // Both values are 32-bit millisecond tick counts; the unchecked subtraction stays
             // right across the wrap-around about every 49.7 days, e.g. 5 - 4294967291 gives 10.
-            return (long)unchecked(GetTickCount() - info.dwTime) / 1000;
+            return unchecked(GetTickCount() - info.dwTime) / 1000;
         }
         catch
         {

@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using PrisaNix.Core;
-using Timer = System.Windows.Forms.Timer;
 
 namespace PrisaNix
 {
@@ -27,7 +25,7 @@ namespace PrisaNix
             {
                 // With --update the prompt is skipped and installing goes ahead directly.
                 var r = updateNow ? DialogResult.Yes : MessageBox.Show(
-                    $"Install PrisaNix?\n\n" +
+                    "Install PrisaNix?\n\n" +
                     "• Installs for you only (no admin needed) into %LOCALAPPDATA%\\PrisaNix\n" +
                     "• Adds Start Menu and Desktop shortcuts\n" +
                     "• Starts with Windows in the tray so PokéOne time is tracked\n\n" +

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using PrisaNix.Core;
 
 namespace PrisaNix;
@@ -137,7 +136,7 @@ internal sealed class Tracker : IDisposable
             if (_idle)
             {
                 // Trim recorded seconds inside the idle cutoff.
-                if (_usage.TrimIdle(_lastInputAt!.Value)) _usageDirty = true;
+                if (_usage.TrimIdle(_lastInputAt.Value)) _usageDirty = true;
             }
             else if (_usage.Mark(now, UsageLog.DefaultMaxGapSeconds))
                 _usageDirty = true;
@@ -603,7 +602,7 @@ internal sealed class Tracker : IDisposable
     public async Task SyncNowAsync() => await RefreshAsync();
 
     /// Show a file dialog to pick the game's exe; returns the game info either way.
-    public object PickGame(System.Windows.Forms.IWin32Window owner)
+    public object PickGame(System.Windows.Forms.IWin32Window? owner)
     {
         using var dlg = new System.Windows.Forms.OpenFileDialog
         {

@@ -43,7 +43,7 @@ sealed class TrayContext : ApplicationContext
         menu.Items.Add("Open PrisaNix", null, (_, _) => ShowWindow());
         menu.Items.Add(_pauseItem);
         menu.Items.Add("Sync now", null, async (_, _) => await _tracker.SyncNowAsync());
-        menu.Items.Add("Find PokéOne…", null, (_, _) => _tracker.PickGame(_form.Visible ? _form : null!));
+        menu.Items.Add("Find PokéOne…", null, (_, _) => _tracker.PickGame(_form.Visible ? _form : null));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Quit", null, (_, _) => Quit());
 
