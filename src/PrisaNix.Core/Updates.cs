@@ -152,10 +152,9 @@ public sealed class UpdateClient : IDisposable
             {
                 if (!resp.IsSuccessStatusCode) return $"download failed: HTTP {(int)resp.StatusCode}";
 
-                long? total = resp.Content.Headers.ContentLength;
                 // Used only to scale progress. Without Content-Length or a manifest size, progress
                 // is never reported.
-                long totalBytes = total ?? info.Size;
+                long totalBytes = resp.Content.Headers.ContentLength ?? info.Size;
 
                 using (Stream src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
                 using (var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
